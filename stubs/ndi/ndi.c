@@ -75,7 +75,7 @@ static bool load(finder *f)
     for (size_t i = 0; i < size; i++)
         if (raw[i] == '\n' || i == size - 1)
             f->count++;
-    f->sources = calloc(f->count ? f->count : 1, sizeof(NDIlib_source_t));
+    f->sources = calloc(f->count, sizeof(NDIlib_source_t));
 
     char *line = f->text;
     for (uint32_t n = 0; n < f->count; n++)
@@ -97,7 +97,7 @@ void *NDIlib_find_create_v2(const NDIlib_find_create_t *p_create_settings)
 {
     (void)p_create_settings;
     finder *f = calloc(1, sizeof(finder));
-    if (!load(f) && !f->raw)
+    if (!load(f))
     {
         free(f);
         return NULL;
