@@ -10,6 +10,7 @@ class Program
 {
     // NDI SDK P/Invoke declarations
     [DllImport("Processing.NDI.Lib.x64.dll", CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool NDIlib_initialize();
 
     [DllImport("Processing.NDI.Lib.x64.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -25,6 +26,7 @@ class Program
     private static extern void NDIlib_find_destroy(IntPtr p_instance);
 
     [DllImport("Processing.NDI.Lib.x64.dll", CallingConvention = CallingConvention.Cdecl)]
+    [return: MarshalAs(UnmanagedType.U1)]
     private static extern bool NDIlib_find_wait_for_sources(IntPtr p_instance, uint timeout_in_ms);
 
     [DllImport("Processing.NDI.Lib.x64.dll", CallingConvention = CallingConvention.Cdecl)]
@@ -133,10 +135,10 @@ class Program
                     var source = Marshal.PtrToStructure<NDIlib_source_t>(sourcePtr);
 
                     string name = source.p_ndi_name != IntPtr.Zero
-                        ? Marshal.PtrToStringAnsi(source.p_ndi_name)
+                        ? Marshal.PtrToStringUTF8(source.p_ndi_name)
                         : "";
                     string url = source.p_url_address != IntPtr.Zero
-                        ? Marshal.PtrToStringAnsi(source.p_url_address)
+                        ? Marshal.PtrToStringUTF8(source.p_url_address)
                         : "";
 
                     // Sources without a name are dropped, while a missing address is kept as an
